@@ -1,5 +1,12 @@
 namespace Fenvovan.LORRERIX.OpenSslWrapper {
     /// <summary>
+    /// OpenSSL's result of a certificate verification.
+    /// </summary>
+    public enum X509_Verification_Response {
+        X509_V_OK = 0
+    }
+
+    /// <summary>
     /// The callback is called during cert verification
     /// </summary>
     /// <param name="preverify_ok">If preverify was successful.</param>

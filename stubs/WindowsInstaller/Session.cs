@@ -87,7 +87,18 @@ namespace Microsoft.Deployment.WindowsInstaller
                 session[property.Substring(0, index)] = property.Substring(index + 1);
             }
 
-            var result = (ActionResult)method.Invoke(null, new object[] { session });
+            ActionResult result;
+            try
+            {
+                result = (ActionResult)method.Invoke(null, new object[] { session });
+            }
+            catch (TargetInvocationException e)
+            {
+                // Windows Installer takes an exception thrown by an action for its failure.
+                Console.WriteLine(e.InnerException);
+                result = ActionResult.Failure;
+            }
+
             Console.WriteLine("ActionResult=" + result);
             foreach (var property in session.Properties)
             {

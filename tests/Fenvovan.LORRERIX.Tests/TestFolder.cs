@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 namespace Fenvovan.LORRERIX.Tests
@@ -11,6 +12,17 @@ namespace Fenvovan.LORRERIX.Tests
         {
             var folder = Path.Combine(Path.GetTempPath(), "lorrerix-tests", Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// A new empty folder made the working directory, where the code's Windows paths land under
+        /// Mono.
+        /// </summary>
+        public static string Enter()
+        {
+            var folder = Create();
+            Environment.CurrentDirectory = folder;
             return folder;
         }
     }

@@ -1,7 +1,6 @@
 using Fenvovan.LORRERIX.DataAcquiring;
 using Fenvovan.LORRERIX.Installers.Common;
 using Fenvovan.LORRERIX.Installers.Common.Native;
-using Fenvovan.LORRERIX.Installers.FenvovanCustomActions.Enums;
 using Fenvovan.LORRERIX.Installers.FenvovanCustomActions.Helpers;
 using Fenvovan.LORRERIX.Installers.FenvovanCustomActions.Resources;
 using Microsoft.Deployment.WindowsInstaller;

@@ -1,0 +1,49 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using Fenvovan.LORRERIX.Installers.FenvovanCustomActions.ActionClasses;
+using Microsoft.Deployment.WindowsInstaller;
+using Xunit;
+
+namespace Fenvovan.LORRERIX.Tests
+{
+    public class MicActionsTests
+    {
+        [Fact]
+        public void RetreiveCertificatesAcceptsOnlyAValidToken()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = MicServer.Program.Start(new[] { port.ToString(), "https://data.mxs.test/", "token-1" });
+            Environment.SetEnvironmentVariable("LORRERIX_MIC_URL", $"http://127.0.0.1:{port}/");
+            try
+            {
+                var session = new Session { ["TOKEN"] = "token-1" };
+                MicActions.RetreiveCertificates(session);
+                Assert.Equal("1", session["TOKEN_OK"]);
+                Assert.Equal("OK", session["DIALOG_ERROR_LEVEL"]);
+                Assert.Equal("https://data.mxs.test/", session["TOKEN_DATA_ENDPOINT"]);
+                var certificate = new X509Certificate2(ReadSettingsActionsPem(session["TOKEN_CER"]));
+                Assert.Equal("CN=token-1", certificate.Subject);
+                Assert.StartsWith("-----BEGIN PRIVATE KEY-----\n", session["TOKEN_KEY"]);
+
+                session["TOKEN"] = "token-2";
+                MicActions.RetreiveCertificates(session);
+                Assert.Equal("0", session["TOKEN_OK"]);
+                Assert.Equal("ERROR", session["DIALOG_ERROR_LEVEL"]);
+                Assert.Equal("Token is not valid or expired (Unauthorized)", session["DIALOG_SHORT_MESSAGE"]);
+            }
+            finally
+            {
+                server.Close();
+                Environment.SetEnvironmentVariable("LORRERIX_MIC_URL", null);
+            }
+        }
+
+        private static byte[] ReadSettingsActionsPem(string pem) =>
+            Convert.FromBase64String(pem.Replace("-----BEGIN CERTIFICATE-----", "").Replace("-----END CERTIFICATE-----", ""));
+    }
+}

@@ -3,10 +3,16 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-packages="mono-complete"
+packages="mono-complete chrony"
 if ! dpkg -s $packages >/dev/null 2>&1; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null
 fi
+
+# NTP server on 127.0.0.1 that serves its own clock and changes none.
+pkill -x chronyd && sleep 1 || true
+mkdir -p /run/chrony
+printf 'local stratum 10\nallow 127.0.0.1\nbindaddress 127.0.0.1\ncmdport 0\n' > /run/chrony/lorrerix.conf
+chronyd -x -f /run/chrony/lorrerix.conf
 
 dotnet test LORRERIX.sln

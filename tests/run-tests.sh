@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-packages="mono-complete chrony"
+packages="mono-complete chrony rabbitmq-server"
 if ! dpkg -s $packages >/dev/null 2>&1; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null
@@ -14,5 +14,17 @@ pkill -x chronyd && sleep 1 || true
 mkdir -p /run/chrony
 printf 'local stratum 10\nallow 127.0.0.1\nbindaddress 127.0.0.1\ncmdport 0\n' > /run/chrony/lorrerix.conf
 chronyd -x -f /run/chrony/lorrerix.conf
+
+# RabbitMQ broker with the user that ReadRabbitMqSettings logs in with.
+if ! rabbitmqctl -q status >/dev/null 2>&1; then
+  rabbitmq-server -detached
+fi
+for i in $(seq 60); do
+  rabbitmqctl -q await_startup >/dev/null 2>&1 && break
+  sleep 2
+done
+rabbitmqctl -q delete_user collectorClient >/dev/null 2>&1 || true
+rabbitmqctl -q add_user collectorClient '<RABBIT_MQ_PASSWORD>' >/dev/null
+rabbitmqctl -q set_permissions -p / collectorClient '.*' '.*' '.*'
 
 dotnet test LORRERIX.sln

@@ -15,10 +15,10 @@ mkdir -p /run/chrony
 printf 'local stratum 10\nallow 127.0.0.1\nbindaddress 127.0.0.1\ncmdport 0\n' > /run/chrony/lorrerix.conf
 chronyd -x -f /run/chrony/lorrerix.conf
 
-# RabbitMQ broker with the user that ReadRabbitMqSettings logs in with.
-if ! rabbitmqctl -q status >/dev/null 2>&1; then
-  rabbitmq-server -detached
-fi
+# RabbitMQ broker on 127.0.0.1 only (127.0.0.2 stands for a host without one), with the user that
+# ReadRabbitMqSettings logs in with.
+rabbitmqctl -q stop >/dev/null 2>&1 || true
+RABBITMQ_NODE_IP_ADDRESS=127.0.0.1 rabbitmq-server -detached
 for i in $(seq 60); do
   rabbitmqctl -q await_startup >/dev/null 2>&1 && break
   sleep 2

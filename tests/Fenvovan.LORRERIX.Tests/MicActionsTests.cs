@@ -26,7 +26,7 @@ namespace Fenvovan.LORRERIX.Tests
                 Assert.Equal("1", session["TOKEN_OK"]);
                 Assert.Equal("OK", session["DIALOG_ERROR_LEVEL"]);
                 Assert.Equal("https://data.mxs.test/", session["TOKEN_DATA_ENDPOINT"]);
-                var certificate = new X509Certificate2(ReadSettingsActionsPem(session["TOKEN_CER"]));
+                var certificate = new X509Certificate2(ReadSettingsActions.GetBytesFromPem(session["TOKEN_CER"]));
                 Assert.Equal("CN=token-1", certificate.Subject);
                 Assert.StartsWith("-----BEGIN PRIVATE KEY-----\n", session["TOKEN_KEY"]);
 
@@ -42,8 +42,5 @@ namespace Fenvovan.LORRERIX.Tests
                 Environment.SetEnvironmentVariable("LORRERIX_MIC_URL", null);
             }
         }
-
-        private static byte[] ReadSettingsActionsPem(string pem) =>
-            Convert.FromBase64String(pem.Replace("-----BEGIN CERTIFICATE-----", "").Replace("-----END CERTIFICATE-----", ""));
     }
 }

@@ -31,9 +31,16 @@ namespace MicServer
             listener.Start();
             new Thread(() =>
             {
-                while (listener.IsListening)
+                try
                 {
-                    Answer(listener.GetContext(), args[1], args.Skip(2).ToArray());
+                    while (true)
+                    {
+                        Answer(listener.GetContext(), args[1], args.Skip(2).ToArray());
+                    }
+                }
+                catch (Exception) when (!listener.IsListening)
+                {
+                    // closed
                 }
             }) { IsBackground = true }.Start();
             return listener;

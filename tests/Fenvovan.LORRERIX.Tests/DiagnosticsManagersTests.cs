@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Fenvovan.LORRERIX.DataAcquiring.Status;
 using Fenvovan.LORRERIX.Diagnostics.Testers;
@@ -91,18 +90,21 @@ namespace Fenvovan.LORRERIX.Tests
         [Fact]
         public void UpdaterChecksAskTheConfiguredServers()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = TestFolder.FreePort();
             var updater = new HttpListener();
             updater.Prefixes.Add($"http://127.0.0.1:{port}/");
             updater.Start();
             new Thread(() =>
             {
-                while (updater.IsListening)
+                try
                 {
-                    updater.GetContext().Response.Close();
+                    while (true)
+                    {
+                        updater.GetContext().Response.Close();
+                    }
+                }
+                catch (Exception) when (!updater.IsListening)
+                {
                 }
             }) { IsBackground = true }.Start();
             try

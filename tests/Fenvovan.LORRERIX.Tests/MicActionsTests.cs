@@ -1,6 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using Fenvovan.LORRERIX.Installers.FenvovanCustomActions.ActionClasses;
 using Microsoft.Deployment.WindowsInstaller;
@@ -13,10 +11,7 @@ namespace Fenvovan.LORRERIX.Tests
         [Fact]
         public void RetreiveCertificatesAcceptsOnlyAValidToken()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = TestFolder.FreePort();
             var server = MicServer.Program.Start(new[] { port.ToString(), "https://data.mxs.test/", "token-1" });
             Environment.SetEnvironmentVariable("LORRERIX_MIC_URL", $"http://127.0.0.1:{port}/");
             try

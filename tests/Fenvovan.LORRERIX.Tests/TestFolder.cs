@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 
 namespace Fenvovan.LORRERIX.Tests
 {
@@ -24,6 +26,18 @@ namespace Fenvovan.LORRERIX.Tests
             var folder = Create();
             Environment.CurrentDirectory = folder;
             return folder;
+        }
+
+        /// <summary>
+        /// A loopback port that nothing listens on now.
+        /// </summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
     }
 }

@@ -53,8 +53,10 @@ namespace Fenvovan.LORRERIX.Tests
             Assert.Equal(new[] { "Logs", "MachineInsight" }, SupportItems());
 
             File.WriteAllText(NavigationFile, "<nav><group title=\"Alarms\" /></nav>");
-            MachineInsightActions.MachineInsightUpdateConfig(new Session());
+            var session = new Session();
+            MachineInsightActions.MachineInsightUpdateConfig(session);
             Assert.Equal(new[] { "MachineInsight" }, SupportItems());
+            Assert.Equal("yes", session["MI_MACHINE_INSIGHT_REQUIRES_ACTION"]);
         }
 
         [Fact]

@@ -133,9 +133,9 @@ namespace Fenvovan.LORRERIX.Tests
             Assert.Equal("1", session["RABBIT_SETTING_OK"]);
             Assert.Equal("OK", session["DIALOG_ERROR_LEVEL"]);
 
-            session = new Session { ["RABBIT_MQ_HOST_NAME"] = "127.0.0.2" };
+            session["RABBIT_MQ_HOST_NAME"] = "127.0.0.2";
             ReadSettingsActions.ReadRabbitMqSettings(session);
-            Assert.Equal("", session["RABBIT_SETTING_OK"]);
+            Assert.Equal("0", session["RABBIT_SETTING_OK"]);
             Assert.Equal("ERROR", session["DIALOG_ERROR_LEVEL"]);
         }
 

@@ -188,6 +188,7 @@ namespace Fenvovan.LORRERIX.Installers.FenvovanCustomActions.ActionClasses
 
 				if (groupNode == null)
 				{
+					session["MI_MACHINE_INSIGHT_REQUIRES_ACTION"] = "yes";
 					groupNode = new XElement("group", new XAttribute("title", "Support"));
 					groupNode.Add(machineInsightNode);
 

@@ -322,7 +322,7 @@ namespace Fenvovan.LORRERIX.Installers.FenvovanCustomActions.ActionClasses
 
             if (dialogHelper == null)
             {
-                SessionHelper.UpdateSession(session, "ADS test succeeded. Met capabilities [" + dialogHelper?.ShortMessage + "].", "OK");
+                SessionHelper.UpdateSession(session, "ADS test succeeded. Met capabilities [" + adsTester.ValidateVersion(ipStringValue, portStringValue, false).ShortMessage + "].", "OK");
             }
             else
             {
@@ -370,6 +370,7 @@ namespace Fenvovan.LORRERIX.Installers.FenvovanCustomActions.ActionClasses
             }
             else
             {
+                session["RABBIT_SETTING_OK"] = "0";
                 SessionHelper.UpdateSession(session, dialog);
             }
             return ActionResult.Success;

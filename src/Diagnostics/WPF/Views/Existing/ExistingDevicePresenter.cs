@@ -124,7 +124,7 @@ namespace Fenvovan.LORRERIX.Diagnostics.WPF.Views.Existing
         {
             execute = AddItem(LORRERIXNtpSettingsDiagnosticsManager.CheckNtpRunning, "NTP Service", "LORRERIX - NTP Settings", execute);
             execute = AddItem(()=> LORRERIXNtpSettingsDiagnosticsManager.CheckNtpMxsMismatch(hostname), "NTP and MXS Address", "LORRERIX - NTP Settings", execute);
-            execute = AddItem(() => LORRERIXNtpSettingsDiagnosticsManager.CheckNtpTimePerformance(hostname), "NTP and MXS Address", "LORRERIX - NTP Settings", execute);
+            execute = AddItem(() => LORRERIXNtpSettingsDiagnosticsManager.CheckNtpTimePerformance(hostname), "NTP Time Performance", "LORRERIX - NTP Settings", execute);
         }
 
         /// <summary>
@@ -159,7 +159,15 @@ namespace Fenvovan.LORRERIX.Diagnostics.WPF.Views.Existing
             }
 
             ReportProgress(title);
-            var result = helper();                                   // check for connection
+            DialogHelper result;
+            try
+            {
+                result = helper();                                   // check for connection
+            }
+            catch (Exception ex)
+            {
+                result = new DialogHelper(0, "Unexpected error", "An unexpected error has occurred.\r\n" + ex.Message, null, "ERROR");
+            }
             var item = DtoFromHelper(result, title, group);                         // create DTO
             View.Dispatcher.Invoke(() => { ViewModel.Items.Add(item); });   // push to view model
 

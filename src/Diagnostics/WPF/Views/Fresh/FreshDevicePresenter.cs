@@ -73,7 +73,15 @@ namespace Fenvovan.LORRERIX.Diagnostics.WPF.Views.Fresh
             }
 
             ReportProgress(title);
-            var result = helper(); // check for connection
+            DialogHelper result;
+            try
+            {
+                result = helper(); // check for connection
+            }
+            catch (Exception ex)
+            {
+                result = new DialogHelper(0, "Unexpected error", "An unexpected error has occurred.\r\n" + ex.Message, null, "ERROR");
+            }
             var item = DtoFromHelper(result, title, group); // create DTO
             // Invoke is synchronous, so items reach the bound collection on the UI thread in the
             // order the checks ran.

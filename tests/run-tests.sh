@@ -10,7 +10,8 @@ if ! dpkg -s $packages >/dev/null 2>&1; then
 fi
 
 # NTP server on 127.0.0.1 that serves its own clock and changes none.
-pkill -x chronyd && sleep 1 || true
+pkill -x chronyd || true
+while pgrep -x chronyd >/dev/null; do sleep 0.5; done
 mkdir -p /run/chrony
 printf 'local stratum 10\nallow 127.0.0.1\nbindaddress 127.0.0.1\ncmdport 0\n' > /run/chrony/lorrerix.conf
 chronyd -x -f /run/chrony/lorrerix.conf

@@ -81,10 +81,10 @@ namespace Fenvovan.LORRERIX.Tests
             Directory.CreateDirectory(ConfigFolder);
             File.WriteAllText(Path.Combine(ConfigFolder, "ProgramSettings.xml"), "<ProgramSettings><AdsNetId>5.1.2.3.1.1</AdsNetId><AdsPort>801</AdsPort></ProgramSettings>");
             Assert.Equal(106, LORRERIXRuntimeDiagnosticsManager.ValidateAds().ErrorCode);
-            Assert.Equal("OK", LORRERIXRuntimeDiagnosticsManager.ValidateAds2().ErrorLevel);
+            Assert.Equal("OK", LORRERIXRuntimeDiagnosticsManager.ValidateLocalAds().ErrorLevel);
             File.WriteAllText(Path.Combine(ConfigFolder, "ProgramSettings.xml"), "<ProgramSettings><AdsNetId>5.1.2.3.1.1</AdsNetId><AdsPort>0</AdsPort></ProgramSettings>");
             Assert.Equal(108, LORRERIXRuntimeDiagnosticsManager.CheckAdsConnectivity().ErrorCode);
-            Assert.Equal("OK", LORRERIXRuntimeDiagnosticsManager.CheckAdsConnectivity2().ErrorLevel);
+            Assert.Equal("OK", LORRERIXRuntimeDiagnosticsManager.CheckLocalAdsConnectivity().ErrorLevel);
         }
 
         [Fact]

@@ -70,11 +70,11 @@ namespace Fenvovan.LORRERIX.Diagnostics.Testers
 
         public static DialogHelper CheckAdsConnectivity() => CheckAdsConnectivity(AdsSettings);
 
-        public static DialogHelper CheckAdsConnectivity2() => CheckAdsConnectivity(LocalAdsSettings);
+        public static DialogHelper CheckLocalAdsConnectivity() => CheckAdsConnectivity(LocalAdsSettings);
 
         public static DialogHelper ValidateAds() => ValidateAds(AdsSettings());
 
-        public static DialogHelper ValidateAds2() => ValidateAds(LocalAdsSettings());
+        public static DialogHelper ValidateLocalAds() => ValidateAds(LocalAdsSettings());
 
         public static DialogHelper ValidateAdsVersion()
         {

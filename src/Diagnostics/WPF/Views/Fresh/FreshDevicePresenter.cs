@@ -132,8 +132,8 @@ namespace Fenvovan.LORRERIX.Diagnostics.WPF.Views.Fresh
         /// </summary>
         private void HandleLorrerixRuntimeDiagnostics(bool execute)
         {
-            execute = AddItem(LORRERIXRuntimeDiagnosticsManager.CheckAdsConnectivity2, "ADS Connectivity", "Diagnostics", true);
-            execute = AddItem(LORRERIXRuntimeDiagnosticsManager.ValidateAds2, "ADS Validation", "Diagnostics", execute);
+            execute = AddItem(LORRERIXRuntimeDiagnosticsManager.CheckLocalAdsConnectivity, "ADS Connectivity", "Diagnostics", true);
+            execute = AddItem(LORRERIXRuntimeDiagnosticsManager.ValidateLocalAds, "ADS Validation", "Diagnostics", execute);
             execute = AddItem(LORRERIXRuntimeDiagnosticsManager.ValidateAdsVersion, "ADS Version", "LORRERIX - Runtime", execute);
             execute = AddItem(LORRERIXRuntimeDiagnosticsManager.CheckHmiVersion, "Capabilities", "Global Control", true);
             AddItem(LORRERIXRuntimeDiagnosticsManager.CheckHmiEventDataBase, "Event Database", "LORRERIX - Runtime", execute);

@@ -61,8 +61,7 @@ namespace Fenvovan.LORRERIX.Diagnostics.Testers
         {
             try
             {
-                var ntp = hostname;
-                var dt = new NtpTimeServer(ntp).GetUtcTime();
+                var dt = new NtpTimeServer(hostname).GetUtcTime();
                 // Absolute offset between server UTC and local UTC. The limit is strictly greater
                 // than 1 s, so an offset of 1.4 s fails and 0.8 s passes.
                 var diff = Math.Abs((dt - DateTime.Now.ToUniversalTime()).TotalSeconds);
@@ -70,10 +69,10 @@ namespace Fenvovan.LORRERIX.Diagnostics.Testers
                 {
                     // The offset is recomputed here and truncated to whole seconds, e.g. 2.7 s
                     // shows as "2 s".
-                    return new DialogHelper(0, "NTP has issues", $"NTP server [{ntp}] time difference too big ({(int)Math.Abs((dt - DateTime.Now.ToUniversalTime()).TotalSeconds)} s). The time difference should be ≤ 1s.", null, "ERROR");
+                    return new DialogHelper(0, "NTP has issues", $"NTP server [{hostname}] time difference too big ({(int)Math.Abs((dt - DateTime.Now.ToUniversalTime()).TotalSeconds)} s). The time difference should be ≤ 1s.", null, "ERROR");
                 }
 
-                return new DialogHelper(0, "NTP is OK", $"NTP server {ntp} reachable and performing as expected. The time difference is {diff:F2} s.", null, "OK");
+                return new DialogHelper(0, "NTP is OK", $"NTP server {hostname} reachable and performing as expected. The time difference is {diff:F2} s.", null, "OK");
             }
             catch (Exception ex)
             {

@@ -42,12 +42,10 @@ namespace Fenvovan.LORRERIX.Installers.FenvovanCustomActions.ActionClasses
         /// </summary>
         public static bool TryInstallCertificate(string filePath)
         {
-            var certFilePath = filePath;
-
             X509Certificate2 certificate;
             try
             {
-                certificate = new X509Certificate2(GetBytesFromPem(File.ReadAllText(certFilePath)));
+                certificate = new X509Certificate2(GetBytesFromPem(File.ReadAllText(filePath)));
             }
             catch (Exception)
             {

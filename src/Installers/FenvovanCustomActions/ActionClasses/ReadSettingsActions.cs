@@ -332,8 +332,8 @@ namespace Fenvovan.LORRERIX.Installers.FenvovanCustomActions.ActionClasses
                 }
                 else
                 {
-                    // Code 136 still passes, with a WARNING, using the HMI interface fallback.
-                    if (dialogHelper.ErrorCode == 136)
+                    // A partial PDC interface still passes, with a WARNING, using the HMI interface fallback.
+                    if (dialogHelper.ErrorCode == (int)AdsErrors.PartialPdcInterface)
                     {
                         SessionHelper.UpdateSession(session, "No OPC / Process Data Capture interface. Using HMI interface fallback. Met capabilities [" + dialogHelper.ShortMessage +
                                                              "].", "WARNING");

@@ -178,7 +178,7 @@ namespace Fenvovan.LORRERIX.Installers.FenvovanCustomActions.ActionClasses
 			else
 			{
 				// True when the navigation XML was changed in memory and must be written back.
-				var hasParent = false;
+				var navigationChanged = false;
 				var naviControllerXml = XElement.Parse(File.ReadAllText(navControllerFullPath));
 				// The group title is compared without regard to case. The item title check below
 				// is case-sensitive.
@@ -193,7 +193,7 @@ namespace Fenvovan.LORRERIX.Installers.FenvovanCustomActions.ActionClasses
 					groupNode.Add(machineInsightNode);
 
 					naviControllerXml.Add(groupNode);
-					hasParent = true;
+					navigationChanged = true;
 				}
 				else
 				{
@@ -202,11 +202,11 @@ namespace Fenvovan.LORRERIX.Installers.FenvovanCustomActions.ActionClasses
 					{
 						session["MI_MACHINE_INSIGHT_REQUIRES_ACTION"] = "yes";
 						groupNode.Add(machineInsightNode);
-						hasParent = true;
+						navigationChanged = true;
 					}
 				}
 
-				if (hasParent)
+				if (navigationChanged)
 				{
 					var modifiedXml = naviControllerXml.ToString();
 

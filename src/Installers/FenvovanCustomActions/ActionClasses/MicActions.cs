@@ -27,14 +27,14 @@ namespace Fenvovan.LORRERIX.Installers.FenvovanCustomActions.ActionClasses
                 // failure reaches the UI only through the session dialog properties.
                 return ActionResult.Success;
             }
-            var kvp = result.Item2.AsPemString();
-            session["TOKEN_CER"] = kvp.Item1;
-            session["TOKEN_KEY"] = kvp.Item2;
+            var pem = result.Item2.AsPemString();
+            session["TOKEN_CER"] = pem.Item1;
+            session["TOKEN_KEY"] = pem.Item2;
             session["TOKEN_DATA_ENDPOINT"] = result.Item2.DataEndpoint;
             session["TOKEN_OK"] = "1";
-            var error2 = new DialogHelper(0, "Connection is ok",
+            var connectionOk = new DialogHelper(0, "Connection is ok",
                 "Data server '" + result.Item2.DataEndpoint + "' available.", "...", "OK");
-            SessionHelper.UpdateSession(session, error2);
+            SessionHelper.UpdateSession(session, connectionOk);
 
             return ActionResult.Success;
         }

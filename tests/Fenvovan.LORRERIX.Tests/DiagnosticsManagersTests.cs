@@ -4,6 +4,7 @@ using System.Net;
 using System.Threading;
 using Fenvovan.LORRERIX.DataAcquiring.Status;
 using Fenvovan.LORRERIX.Diagnostics.Testers;
+using Fenvovan.LORRERIX.Installers.FenvovanCustomActions.ADS;
 using Microsoft.Win32;
 using Xunit;
 
@@ -67,7 +68,7 @@ namespace Fenvovan.LORRERIX.Tests
         [Fact]
         public void AdsChecksUseTheProgramSettingsOrTheLocalDefaults()
         {
-            Assert.Equal(101, LORRERIXRuntimeDiagnosticsManager.CheckAdsConnectivity().ErrorCode);
+            Assert.Equal((int)AdsErrors.NoTwinCatFound, LORRERIXRuntimeDiagnosticsManager.CheckAdsConnectivity().ErrorCode);
             AdsStandIn.Plc("Run", "PDC.bEnabled=true", "BDE.nVersion=2");
             File.WriteAllText(@"C:\Fenvovan\Info\Version.xml", "<HmiVersion><HmiMajor>11</HmiMajor><HmiMinor>13</HmiMinor></HmiVersion>");
             Assert.Equal("OK", LORRERIXRuntimeDiagnosticsManager.CheckAdsConnectivity().ErrorLevel);
@@ -80,10 +81,10 @@ namespace Fenvovan.LORRERIX.Tests
 
             Directory.CreateDirectory(ConfigFolder);
             File.WriteAllText(Path.Combine(ConfigFolder, "ProgramSettings.xml"), "<ProgramSettings><AdsNetId>5.1.2.3.1.1</AdsNetId><AdsPort>801</AdsPort></ProgramSettings>");
-            Assert.Equal(106, LORRERIXRuntimeDiagnosticsManager.ValidateAds().ErrorCode);
+            Assert.Equal((int)AdsErrors.AdsNotStarted, LORRERIXRuntimeDiagnosticsManager.ValidateAds().ErrorCode);
             Assert.Equal("OK", LORRERIXRuntimeDiagnosticsManager.ValidateLocalAds().ErrorLevel);
             File.WriteAllText(Path.Combine(ConfigFolder, "ProgramSettings.xml"), "<ProgramSettings><AdsNetId>5.1.2.3.1.1</AdsNetId><AdsPort>0</AdsPort></ProgramSettings>");
-            Assert.Equal(108, LORRERIXRuntimeDiagnosticsManager.CheckAdsConnectivity().ErrorCode);
+            Assert.Equal((int)AdsErrors.InvalidPort, LORRERIXRuntimeDiagnosticsManager.CheckAdsConnectivity().ErrorCode);
             Assert.Equal("OK", LORRERIXRuntimeDiagnosticsManager.CheckLocalAdsConnectivity().ErrorLevel);
         }
 
